@@ -1,0 +1,100 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Melmedex.Artemis.Simulation.Client.Util
+{
+    /// <summary>
+    /// Wakes one waiter per Set, in the order the waiters queued; with no waiter queued, one signal
+    /// is kept, and repeated Sets collapse into it.
+    /// </summary>
+    public class AsyncAutoResetEvent
+    {
+        private readonly object _lock = new object();
+        private readonly Queue<ResetEventPair> _waitEvents = new Queue<ResetEventPair>();
+        private bool _set;
+
+        public AsyncAutoResetEvent(bool set)
+        {
+            _set = set;
+        }
+
+        public bool WaitOne(int timeout = 0)
+        {
+            ResetEventPair resetEventPair;
+            lock (_lock)
+            {
+                // A stored signal is used up here, so only one caller gets past it.
+                if (_set)
+                {
+                    _set = false;
+                    return true;
+                }
+
+                resetEventPair = new ResetEventPair();
+                _waitEvents.Enqueue(resetEventPair);
+            }
+
+            // A timeout of zero or less waits with no limit.
+            if (timeout <= 0)
+                return resetEventPair.AutoResetEvent.WaitOne();
+            return resetEventPair.AutoResetEvent.WaitOne(timeout);
+        }
+
+        public async Task<bool> WaitOneAsync(int timeout = 0)
+        {
+            ResetEventPair taskSource;
+            lock (_lock)
+            {
+                if (_set)
+                {
+                    _set = false;
+                    return true;
+                }
+
+                taskSource = new ResetEventPair();
+                _waitEvents.Enqueue(taskSource);
+            }
+
+            // A timeout of zero or less awaits the signal with no limit.
+            if (timeout > 0)
+            {
+                var x = await Task.WhenAny(Task.Delay(timeout), taskSource.TaskCompletionSource.Task);
+                return x == taskSource.TaskCompletionSource.Task;
+            }
+
+            return await taskSource.TaskCompletionSource.Task;
+        }
+
+        public void Set()
+        {
+            ResetEventPair resetEvent = null;
+            lock (_lock)
+            {
+                if (_waitEvents.Count > 0)
+                    resetEvent = _waitEvents.Dequeue();
+                else
+                    _set = true;
+            }
+
+            // Runs after the lock is released, so the woken waiter does not run while the lock is
+            // held.
+            resetEvent?.Set();
+        }
+
+        /// <summary>
+        /// Holds a blocking and an async signal so blocking and async waiters share one queue.
+        /// </summary>
+        private class ResetEventPair
+        {
+            public TaskCompletionSource<bool> TaskCompletionSource { get; } = new TaskCompletionSource<bool>(false);
+            public AutoResetEvent AutoResetEvent { get; } = new AutoResetEvent(false);
+
+            public void Set()
+            {
+                TaskCompletionSource.SetResult(true);
+                AutoResetEvent.Set();
+            }
+        }
+    }
+}
