@@ -93,7 +93,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             {
                 SimulationId = simulation.SimulationId,
                 Objects = (await simulation.QueryObjectStatesAsync()).Values.Select(data => data.ObjectDto).ToList(),
-                Settings = (await simulation.QuerySettingStatesAsync(0)).Values.SelectMany(data => data)
+                Settings = (await simulation.QuerySettingStatesAsync()).Values.SelectMany(data => data)
                     .Select(data => data.SettingsDto).ToList(),
                 SimulationOptions = (await simulation.QuerySimulationStateAsync()).SimulationOptions,
                 Geometry = new GeometryFileImport
@@ -193,9 +193,9 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                         }
                     }
 
-                    package.ExportJsonFile(
-                        Path.Combine(tempDir.FullName, $"simulation_{package.SimulationId}.json"),
-                        new AimSimulationPackage
+                    ExportJsonFile(
+                        path: Path.Combine(tempDir.FullName, $"simulation_{package.SimulationId}.json"),
+                        dto: new AimSimulationPackage
                         {
                             Geometry = geometryFileName == null
                                 ? null
