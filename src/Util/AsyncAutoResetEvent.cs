@@ -87,7 +87,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
         /// </summary>
         private class ResetEventPair
         {
-            public TaskCompletionSource<bool> TaskCompletionSource { get; } = new TaskCompletionSource<bool>(false);
+            public TaskCompletionSource<bool> TaskCompletionSource { get; } = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             public AutoResetEvent AutoResetEvent { get; } = new AutoResetEvent(false);
 
             public void Set()

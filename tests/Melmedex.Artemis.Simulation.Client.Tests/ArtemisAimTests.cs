@@ -202,6 +202,7 @@ namespace Melmedex.Artemis.Simulation.Client.Tests
             aim.PauseJobQueue();
             var held = simulation.SetSolutionFidelityAsync(SolutionFidelity.Fine);
             Assert.Throws<OperationTimeoutException>(() => simulation.SetSolutionFidelity(SolutionFidelity.Basic, 300));
+            await Assert.ThrowsAsync<OperationTimeoutException>(() => simulation.MeshAsync(300));
             Assert.False(held.IsCompleted);
             aim.ResumeJobQueue();
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using Melmedex.Artemis.Contracts.Data.Objects;
 using Melmedex.Artemis.Contracts.Data.Settings;
 using Melmedex.Artemis.Simulation.Client.Util;
@@ -48,8 +49,9 @@ namespace Melmedex.Artemis.Simulation.Client.Tests
         private static void AssertSame(AimSimulationPackage expected, AimSimulationPackage actual)
         {
             Assert.Equal(expected.SimulationId, actual.SimulationId);
-            Assert.Equal(expected.Objects.Select(o => (o.GetType(), o.ObjectId)), actual.Objects.Select(o => (o.GetType(), o.ObjectId)));
-            Assert.Equal(expected.Settings.Select(s => s.GetType()), actual.Settings.Select(s => s.GetType()));
+            Assert.Equal(expected.Objects.Select(o => (o.ObjectId, o.GetType())).OrderBy(o => o.ObjectId),
+                actual.Objects.Select(o => (o.ObjectId, o.GetType())).OrderBy(o => o.ObjectId));
+            Assert.Equal(expected.Settings.Select(s => s.GetType().Name).OrderBy(n => n), actual.Settings.Select(s => s.GetType().Name).OrderBy(n => n));
             Assert.IsType<AimSimulationOptions>(actual.SimulationOptions);
             Assert.Equal(expected.Geometry.Path, actual.Geometry.Path);
         }
@@ -132,6 +134,57 @@ namespace Melmedex.Artemis.Simulation.Client.Tests
                 DtoUtil.ExportSimulationFiles(new[] { Package(Path.Combine(folder, "missing.step")) }, Path.Combine(folder, "a.artemis")));
             Assert.Throws<ArgumentException>(() =>
                 DtoUtil.ExportSimulationFiles(new AimSimulationPackage[0], Path.Combine(folder, "b.artemis")));
+        }
+
+        [Fact]
+        public async Task ASimulationIsCreatedFromAPackageAndQueriedBack()
+        {
+            var folder = TestSession.TemporaryDirectory();
+            var package = Package(TestSession.GeometryFile(folder));
+            var asyncPackage = Package(package.Geometry.Path);
+            using var aim = TestSession.Start();
+
+            var simulation = aim.CreateAimSimulation(package);
+            var asyncSimulation = await aim.CreateAimSimulationAsync(asyncPackage);
+
+            Assert.Equal(package.SimulationId, simulation.SimulationId);
+            AssertSame(package, simulation.QuerySimulationPackage());
+            AssertSame(asyncPackage, await asyncSimulation.QuerySimulationPackageAsync());
+        }
+
+        private static string ReadEntry(string archive, string entry)
+        {
+            using var zip = ZipFile.OpenRead(archive);
+            using var reader = new StreamReader(zip.GetEntry(entry).Open());
+            return reader.ReadToEnd();
+        }
+
+        [Fact]
+        public async Task SimulationsOfASessionAreExportedToArtemisFiles()
+        {
+            var folder = TestSession.TemporaryDirectory();
+            var geometry = TestSession.GeometryFile(folder);
+            using var aim = TestSession.Start();
+            var first = aim.CreateAimSimulation(Package(geometry));
+            var second = aim.CreateAimSimulation(Package(geometry));
+
+            first.ExportSimulationFile(Path.Combine(folder, "first.artemis"));
+            await second.ExportSimulationFileAsync(Path.Combine(folder, "second.artemis"));
+            aim.ExportSimulationFile(Path.Combine(folder, "all.artemis"), first);
+            await aim.ExportSimulationFileAsync(Path.Combine(folder, "last.artemis"));
+
+            Assert.StartsWith($"activeSimulation={first.SimulationId:N}", ReadEntry(Path.Combine(folder, "first.artemis"), "settings.ini"));
+            Assert.StartsWith($"activeSimulation={second.SimulationId:N}", ReadEntry(Path.Combine(folder, "second.artemis"), "settings.ini"));
+            Assert.StartsWith($"activeSimulation={first.SimulationId:N}", ReadEntry(Path.Combine(folder, "all.artemis"), "settings.ini"));
+            var last = aim.GetAimSimulations().Last().SimulationId;
+            Assert.StartsWith($"activeSimulation={last:N}", ReadEntry(Path.Combine(folder, "last.artemis"), "settings.ini"));
+            foreach (var simulation in new[] { first, second })
+            {
+                var written = DtoUtil.LoadFromJsonString<AimSimulationPackage>(
+                    ReadEntry(Path.Combine(folder, "all.artemis"), $"simulation_{simulation.SimulationId}.json"));
+                Assert.Equal("part.step", written.Geometry.Path);
+                Assert.Equal(4, written.Objects.Count());
+            }
         }
     }
 }
