@@ -130,7 +130,11 @@ namespace Melmedex.Artemis.Simulation.Client.Mock
 
         public string GetLoggingUri()
         {
-            return _state.Uri + "/log";
+            lock (_state)
+            {
+                CheckRunning();
+                return _state.Uri + "/log";
+            }
         }
 
         public IEnumerable<Guid> GetAvailableSimulations()
