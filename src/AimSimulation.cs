@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -61,10 +62,11 @@ namespace Melmedex.Artemis.Simulation.Client
 
         /// <summary>
         /// This maps a query transaction id to the cache collecting that query's answers. Entries
-        /// live only while the query job runs.
+        /// live only while the query job runs. Concurrent because the message thread reads it while
+        /// callers add and remove queries.
         /// </summary>
         private readonly IDictionary<Guid, AimSimulationStateCache> _stateCache =
-            new Dictionary<Guid, AimSimulationStateCache>();
+            new ConcurrentDictionary<Guid, AimSimulationStateCache>();
 
         /// <summary>
         /// This holds the fidelity last requested through this client and starts as
@@ -1159,11 +1161,16 @@ namespace Melmedex.Artemis.Simulation.Client
             // while the job runs are not dropped by UpdateFromQuery.
             _stateCache[transactionId] = cache;
 
-            await SubmitJobAsync(job, timeout);
-
-            // Once the job's final status has arrived, later messages with this id are no longer
-            // collected. The caller keeps the filled cache.
-            _stateCache.Remove(transactionId);
+            try
+            {
+                await SubmitJobAsync(job, timeout);
+            }
+            finally
+            {
+                // Once the job's final status has arrived, or the submit has failed, later
+                // messages with this id are no longer collected. The caller keeps the filled cache.
+                _stateCache.Remove(transactionId);
+            }
 
             return cache;
         }
@@ -1184,9 +1191,14 @@ namespace Melmedex.Artemis.Simulation.Client
             var cache = new AimSimulationStateCache();
             _stateCache[transactionId] = cache;
 
-            SubmitJob(job, timeout);
-
-            _stateCache.Remove(transactionId);
+            try
+            {
+                SubmitJob(job, timeout);
+            }
+            finally
+            {
+                _stateCache.Remove(transactionId);
+            }
 
             return cache;
         }

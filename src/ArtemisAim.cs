@@ -471,7 +471,8 @@ namespace Melmedex.Artemis.Simulation.Client
                     _simulations.Add(simulation.SimulationId, simulation);
                 }
 
-                return _simulations.Values;
+                // A copy, so the caller's list does not change under it as simulations come and go.
+                return _simulations.Values.ToList();
             }
         }
 

@@ -130,8 +130,9 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
             // ToList copies the keys before the loop because entries are removed while iterating.
             foreach (var opId in _transactionAwaiters.Keys.Except(runningOperationIds).ToList())
             {
-                var wait = _transactionAwaiters[opId];
-                _transactionAwaiters.Remove(opId);
+                // The worker may complete the same transaction meanwhile; whoever removes the entry
+                // signals it.
+                if (!_transactionAwaiters.TryGetValue(opId, out var wait) || !_transactionAwaiters.Remove(opId)) continue;
                 //Wake the thread and force a message refresh if a job has stale waiters
                 wait.StatusMessage = null;
                 wait.Set();
@@ -155,9 +156,8 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
             // Only terminal statuses release a waiter; progress messages leave it registered.
             if (!(message.Status == Melmedex.Artemis.Contracts.Data.Enums.MessageType.Completed ||
                   message.Status == Melmedex.Artemis.Contracts.Data.Enums.MessageType.Failed)) return;
-            if (_transactionAwaiters.TryGetValue(message.TransactionId, out var wait))
+            if (_transactionAwaiters.TryGetValue(message.TransactionId, out var wait) && _transactionAwaiters.Remove(message.TransactionId))
             {
-                _transactionAwaiters.Remove(message.TransactionId);
                 wait.StatusMessage = message;
                 wait.Set();
             }
@@ -240,10 +240,8 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
                     try
                     {
                         // The listener runs before the waiter is released, so it sees the final
-                        // message first; if the listener throws, the waiter is not released for
-                        // this message.
+                        // message first; the waiter is released even if the listener throws.
                         client.OnSessionMessageEvent?.Invoke(_message);
-                        client.TriggerAwaiters(_message);
                     }
                     catch (Exception e)
                     {
@@ -253,6 +251,7 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
                             $"Exception was caught when executing the session message callback to prevent the communication channel from closing: {e.Message}\n{e.StackTrace}");
 
                     }
+                    client.TriggerAwaiters(_message);
                 }
             }
 
@@ -278,13 +277,13 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
                     try
                     {
                         client.OnSimulationMessageEvent?.Invoke(_message);
-                        client.TriggerAwaiters(_message);
                     }
                     catch (Exception e)
                     {
                         Trace.WriteLine(
                             $"Exception was caught when executing the simulation message callback to prevent the communication channel from closing: {e.Message}\n{e.StackTrace}");
                     }
+                    client.TriggerAwaiters(_message);
 
                 }
             }

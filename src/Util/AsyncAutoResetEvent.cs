@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -38,7 +39,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             // A timeout of zero or less waits with no limit.
             if (timeout <= 0)
                 return resetEventPair.AutoResetEvent.WaitOne();
-            return resetEventPair.AutoResetEvent.WaitOne(timeout);
+            return resetEventPair.AutoResetEvent.WaitOne(timeout) || Withdraw(resetEventPair);
         }
 
         public async Task<bool> WaitOneAsync(int timeout = 0)
@@ -60,7 +61,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             if (timeout > 0)
             {
                 var x = await Task.WhenAny(Task.Delay(timeout), taskSource.TaskCompletionSource.Task);
-                return x == taskSource.TaskCompletionSource.Task;
+                return x == taskSource.TaskCompletionSource.Task || Withdraw(taskSource);
             }
 
             return await taskSource.TaskCompletionSource.Task;
@@ -80,6 +81,23 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             // Runs after the lock is released, so the woken waiter does not run while the lock is
             // held.
             resetEvent?.Set();
+        }
+
+        /// <summary>
+        /// Takes the entry of a wait that timed out out of the queue, so the next Set goes to a live
+        /// waiter; an entry a Set has already taken counts as signalled.
+        /// </summary>
+        private bool Withdraw(ResetEventPair resetEventPair)
+        {
+            lock (_lock)
+            {
+                if (!_waitEvents.Contains(resetEventPair))
+                    return true;
+                var remaining = _waitEvents.Where(pair => pair != resetEventPair).ToList();
+                _waitEvents.Clear();
+                remaining.ForEach(_waitEvents.Enqueue);
+                return false;
+            }
         }
 
         /// <summary>

@@ -66,10 +66,8 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                 .SelectMany(data => data)
                 .Select(data => data.SettingsDto).ToList();
             var simulationOptions = simulation.QuerySimulationState().SimulationOptions;
-            // A missing geometry statistic leads to an empty string here, which the Uri
-            // constructor below rejects; the async version dereferences the result directly
-            // instead.
-            var geometryUri = simulation.QueryGeometryStatistics()?.GeometrySourceUri ?? string.Empty;
+            // A simulation without geometry statistics gives a package without geometry.
+            var geometryUri = simulation.QueryGeometryStatistics()?.GeometrySourceUri;
 
             var package = new AimSimulationPackage()
             {
@@ -77,7 +75,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                 Objects = objects,
                 Settings = settings,
                 SimulationOptions = simulationOptions,
-                Geometry = new GeometryFileImport
+                Geometry = geometryUri == null ? null : new GeometryFileImport
                 {
                     Path = new Uri(geometryUri).LocalPath
                 }
@@ -96,10 +94,10 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                 Settings = (await simulation.QuerySettingStatesAsync()).Values.SelectMany(data => data)
                     .Select(data => data.SettingsDto).ToList(),
                 SimulationOptions = (await simulation.QuerySimulationStateAsync()).SimulationOptions,
-                Geometry = new GeometryFileImport
+                Geometry = (await simulation.QueryGeometryStatisticsAsync())?.GeometrySourceUri is { } geometryUri ? new GeometryFileImport
                 {
-                    Path = new Uri((await simulation.QueryGeometryStatisticsAsync()).GeometrySourceUri).LocalPath
-                }
+                    Path = new Uri(geometryUri).LocalPath
+                } : null
             };
 
             return package;
@@ -173,6 +171,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                 }
 
                 AimSimulationPackage? lastPackage = null;
+                var archivedGeometry = new Dictionary<string, string>();
 
                 foreach (var package in packages)
                 {
@@ -182,8 +181,8 @@ namespace Melmedex.Artemis.Simulation.Client.Util
 
                     if (package.Geometry is not null)
                     {
-                        // Only the bare file name goes into the archive, so two packages whose
-                        // geometry files share a name in different folders map to the same entry.
+                        // Only the bare file name goes into the archive; a different file whose
+                        // name is already taken goes in under the simulation's id.
                         geometryFileName = Path.GetFileName(package.Geometry.Path);
 
                         if (String.IsNullOrEmpty(geometryFileName) || !File.Exists(package.Geometry.Path))
@@ -191,6 +190,13 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                             throw new FileNotFoundException(
                                 $"The geometry file specified in simulation {package.SimulationId} could not be reached");
                         }
+
+                        if (archivedGeometry.TryGetValue(geometryFileName, out var archivedPath) && archivedPath != Path.GetFullPath(package.Geometry.Path))
+                        {
+                            geometryFileName = $"{package.SimulationId:N}_{geometryFileName}";
+                        }
+
+                        archivedGeometry[geometryFileName] = Path.GetFullPath(package.Geometry.Path);
                     }
 
                     ExportJsonFile(
@@ -211,7 +217,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                         var geometryPath = Path.Combine(tempDir.FullName, geometryFileName);
 
                         // Several simulations may reference the same geometry file; the first copy
-                        // wins and later packages with that file name reuse it instead of failing
+                        // wins and later packages with that same file reuse it instead of failing
                         // on an existing destination.
                         if (!File.Exists(geometryPath))
                         {

@@ -1,7 +1,9 @@
 using System;
+using System.Threading.Tasks;
 using Melmedex.Artemis.Contracts.Data.Enums;
 using Melmedex.Artemis.Contracts.Data.Messages;
 using Melmedex.Artemis.Simulation.Client.ServiceConnections;
+using Melmedex.Artemis.Simulation.Client.Util;
 using Xunit;
 
 namespace Melmedex.Artemis.Simulation.Client.Tests
@@ -49,6 +51,18 @@ namespace Melmedex.Artemis.Simulation.Client.Tests
             Assert.True(lostWait.WaitOne(5000));
             Assert.Null(lostWait.StatusMessage);
             Assert.True(client.WaitingForJobs);
+        }
+    
+        [Fact]
+        public async Task AWaitThatTimedOutLeavesTheNextSignalToTheNextWait()
+        {
+            var signal = new AsyncAutoResetEvent(false);
+
+            Assert.False(signal.WaitOne(10));
+            Assert.False(await signal.WaitOneAsync(10));
+            signal.Set();
+
+            Assert.True(signal.WaitOne(1000));
         }
     }
 }

@@ -127,11 +127,13 @@ namespace Melmedex.Artemis.Simulation.Client.Tests
 
             var first = aim.CreateAimSimulation(new AimSimulationOptions());
             var second = await aim.CreateAimSimulationAsync(new AimSimulationOptions(), givenId);
+            var listed = aim.GetAimSimulations();
             var third = aim.CreateAimSimulation(new AimSimulationOptions(), timeout: 5000);
 
             Assert.Equal(givenId, second.SimulationId);
             Assert.Equal(new[] { first, second, third }, created);
             Assert.Equal(3, aim.GetAimSimulations().Count());
+            Assert.Equal(new[] { first, second }, listed);
             Assert.Throws<OperationAbortedException>(() => aim.CreateAimSimulation(new AimSimulationOptions(), givenId));
 
             aim.DeleteAimSimulation(first);

@@ -126,6 +126,22 @@ namespace Melmedex.Artemis.Simulation.Client.Tests
         }
 
         [Fact]
+        public void ExportKeepsApartGeometryFilesOfTheSameName()
+        {
+            var folder = TestSession.TemporaryDirectory();
+            var other = TestSession.GeometryFile(TestSession.TemporaryDirectory());
+            File.WriteAllText(other, "other part");
+            var packages = new[] { Package(TestSession.GeometryFile(folder)), Package(other) };
+            var archive = Path.Combine(folder, "out.artemis");
+
+            DtoUtil.ExportSimulationFiles(packages, archive);
+
+            var geometry = packages.Select(package => DtoUtil.LoadFromJsonString<AimSimulationPackage>(
+                ReadEntry(archive, $"simulation_{package.SimulationId}.json")).Geometry.Path);
+            Assert.Equal(new[] { "ISO-10303-21;", "other part" }, geometry.Select(entry => ReadEntry(archive, entry)));
+        }
+
+        [Fact]
         public void ExportRefusesAMissingGeometryFileAndNoPackages()
         {
             var folder = TestSession.TemporaryDirectory();
@@ -150,6 +166,9 @@ namespace Melmedex.Artemis.Simulation.Client.Tests
             Assert.Equal(package.SimulationId, simulation.SimulationId);
             AssertSame(package, simulation.QuerySimulationPackage());
             AssertSame(asyncPackage, await asyncSimulation.QuerySimulationPackageAsync());
+            var bare = aim.CreateAimSimulation(new AimSimulationOptions());
+            Assert.Null(bare.QuerySimulationPackage().Geometry);
+            Assert.Null((await bare.QuerySimulationPackageAsync()).Geometry);
         }
 
         private static string ReadEntry(string archive, string entry)
