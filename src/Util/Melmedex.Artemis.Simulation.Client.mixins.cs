@@ -191,12 +191,14 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                                 $"The geometry file specified in simulation {package.SimulationId} could not be reached");
                         }
 
-                        if (archivedGeometry.TryGetValue(geometryFileName, out var archivedPath) && archivedPath != Path.GetFullPath(package.Geometry.Path))
+                        var sourcePath = Path.GetFullPath(package.Geometry.Path);
+
+                        if (archivedGeometry.TryGetValue(geometryFileName, out var archivedPath) && archivedPath != sourcePath)
                         {
                             geometryFileName = $"{package.SimulationId:N}_{geometryFileName}";
                         }
 
-                        archivedGeometry[geometryFileName] = Path.GetFullPath(package.Geometry.Path);
+                        archivedGeometry[geometryFileName] = sourcePath;
                     }
 
                     ExportJsonFile(
