@@ -1,5 +1,3 @@
-/* DtoUtil.cs */
-
 using System;
 using System.Collections.Generic;
 using System.IO;
