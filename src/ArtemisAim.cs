@@ -179,7 +179,7 @@ namespace Melmedex.Artemis.Simulation.Client
             // Forwards the connection's lost event to this client's subscribers. With no
             // subscriber the handler returns false. The bool it returns is the value the
             // connection receives back from the handler.
-            _servicesConnection.OnConnectionLost += val => OnConnectionLost?.Invoke(val) ?? false;
+            _servicesConnection.OnConnectionLost += reconnectTries => OnConnectionLost?.Invoke(reconnectTries) ?? false;
             // Reconnect and health check share one handler, so waiting jobs are refreshed in both
             // cases.
             _servicesConnection.ConnectionReEstablished += RefreshOnReconnect;
@@ -483,8 +483,8 @@ namespace Melmedex.Artemis.Simulation.Client
         {
             switch (message)
             {
-                case ProgressStatusMessage m:
-                    UpdateFromProgress(m);
+                case ProgressStatusMessage progressMessage:
+                    UpdateFromProgress(progressMessage);
                     break;
             }
         }
@@ -509,14 +509,14 @@ namespace Melmedex.Artemis.Simulation.Client
                     // The same SimulationOperationReturn carries both create and delete; its
                     // Operation field selects the handler. Other Operation values fall through
                     // with no effect.
-                    case SimulationOperationReturn simulationCreationProgress:
-                        switch (simulationCreationProgress.Operation)
+                    case SimulationOperationReturn simulationOperation:
+                        switch (simulationOperation.Operation)
                         {
                             case SimulationOperationReturn.Type.Create:
-                                UpdateFromProgressSimulationCreated(simulationCreationProgress);
+                                UpdateFromProgressSimulationCreated(simulationOperation);
                                 break;
                             case SimulationOperationReturn.Type.Delete:
-                                UpdateFromProgressSimulationDeleted(simulationCreationProgress);
+                                UpdateFromProgressSimulationDeleted(simulationOperation);
                                 break;
                         }
 
@@ -919,12 +919,12 @@ namespace Melmedex.Artemis.Simulation.Client
             const int checkInterval = 500;
             while (true)
             {
-                var ret = _servicesConnection.PerformSessionOperation(service => service.GetGraphicsServiceEndpoints());
+                var endpoints = _servicesConnection.PerformSessionOperation(service => service.GetGraphicsServiceEndpoints());
                 // A result counts only when both collections are present. A null return, or a
                 // partial return while services are still starting, keeps the loop polling.
-                if (ret?.ScenegraphKeys != null && ret.ScenegraphSuppliers != null)
+                if (endpoints?.ScenegraphKeys != null && endpoints.ScenegraphSuppliers != null)
                 {
-                    return ret;
+                    return endpoints;
                 }
 
                 var interval = checkInterval;

@@ -97,7 +97,7 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
             // At most two passes: a failed call marks the connection lost, so the second pass
             // reconnects first and retries the action once. Two failures rethrow the last
             // exception.
-            for (int iter = 0; iter < 2; iter++)
+            for (int attempt = 0; attempt < 2; attempt++)
             {
                 // TryReconnect rethrows InvalidCredentialException itself; any other failed
                 // reconnect surfaces to the caller as ConnectionLostException.

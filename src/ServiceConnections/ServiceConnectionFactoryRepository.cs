@@ -77,12 +77,12 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
         {            
             // A null connectionType throws NullReferenceException here rather than
             // KeyNotFoundException.
-            if (!_factories.TryGetValue(connectionType.ToLowerInvariant(), out var retVal))
+            if (!_factories.TryGetValue(connectionType.ToLowerInvariant(), out var factory))
             {
                 throw new KeyNotFoundException($"No connection mechanism is available for {connectionType}. Ensure the binaries for the connection type are locally available.");
             }
 
-            return retVal;
+            return factory;
         }
     }
 }

@@ -206,11 +206,11 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             if (environment != null && environment.Count > 0)
             {
                 var environmentVariables = startInfo.Environment;
-                foreach (var permutation in environment)
+                foreach (var variable in environment)
                 {
                     // Indexer assignment overrides values inherited from the parent environment
                     // instead of throwing on duplicates.
-                    environmentVariables[permutation.Key] = permutation.Value;
+                    environmentVariables[variable.Key] = variable.Value;
                 }
             }
 

@@ -44,7 +44,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
 
         public async Task<bool> WaitOneAsync(int timeout = 0)
         {
-            ResetEventPair taskSource;
+            ResetEventPair resetEventPair;
             lock (_lock)
             {
                 if (_set)
@@ -53,18 +53,18 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                     return true;
                 }
 
-                taskSource = new ResetEventPair();
-                _waitEvents.Enqueue(taskSource);
+                resetEventPair = new ResetEventPair();
+                _waitEvents.Enqueue(resetEventPair);
             }
 
             // A timeout of zero or less awaits the signal with no limit.
             if (timeout > 0)
             {
-                var x = await Task.WhenAny(Task.Delay(timeout), taskSource.TaskCompletionSource.Task);
-                return x == taskSource.TaskCompletionSource.Task || Withdraw(taskSource);
+                var completed = await Task.WhenAny(Task.Delay(timeout), resetEventPair.TaskCompletionSource.Task);
+                return completed == resetEventPair.TaskCompletionSource.Task || Withdraw(resetEventPair);
             }
 
-            return await taskSource.TaskCompletionSource.Task;
+            return await resetEventPair.TaskCompletionSource.Task;
         }
 
         public void Set()

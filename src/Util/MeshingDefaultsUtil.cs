@@ -43,10 +43,10 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                 return modelAssemblyDiagonal / structuralDivisor;
             }
 
-            var res = GetMeshResolutionForPhysicsFidelity(fidelity);
+            var resolution = GetMeshResolutionForPhysicsFidelity(fidelity);
 
-            uint defRelevanceCenter = GetDefaultRelevanceCenterForMeshResolution(res);
-            double defRelevance = GetDefaultRelevanceForResolution(res);
+            uint defRelevanceCenter = GetDefaultRelevanceCenterForMeshResolution(resolution);
+            double defRelevance = GetDefaultRelevanceForResolution(resolution);
 
             // 0.0625 is 1/16, so the blend below scales a sixteenth of the diagonal.
             double maxFaceSizeDivisor = modelAssemblyDiagonal * 0.0625;
@@ -290,10 +290,10 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             }
             else
             {
-                int res = GetMeshResolutionForPhysicsFidelity(fidelity);
+                int resolution = GetMeshResolutionForPhysicsFidelity(fidelity);
                 // Only Fine and VeryFine give 5 cells across a gap; Basic, Coarse and Standard
                 // give 3.
-                if (res >= 5)//Very High is 7, Fine is 5
+                if (resolution >= 5)//Very High is 7, Fine is 5
                 {
                     return 5;
                 }
