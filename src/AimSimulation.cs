@@ -364,7 +364,7 @@ namespace Melmedex.Artemis.Simulation.Client
 
         private Job GenerateEvaluateResultsJob(IEnumerable<Guid> ids)
         {
-            var job = new Job
+            return new Job
             {
                 ContextId = SimulationId,
                 PostOperations = new[]
@@ -377,8 +377,6 @@ namespace Melmedex.Artemis.Simulation.Client
                     }
                 }
             };
-
-            return job;
         }
 
         public async Task<AimSimulation> EvaluateResultsAsync(int timeout = 0, params Guid[] ids)
@@ -407,7 +405,7 @@ namespace Melmedex.Artemis.Simulation.Client
 
         private Job GenerateEvaluateResultExplorationJob(IEnumerable<EvaluateResultExploration.VariableType> variables)
         {
-            var job = new Job
+            return new Job
             {
                 ContextId = SimulationId,
                 PostOperations = new[]
@@ -420,8 +418,6 @@ namespace Melmedex.Artemis.Simulation.Client
                     }
                 }
             };
-
-            return job;
         }
 
         public async Task<AimSimulation> EvaluateResultExplorationAsync(
@@ -891,20 +887,18 @@ namespace Melmedex.Artemis.Simulation.Client
             IEnumerable<Type> settingsTypes,
             int timeout = 0)
         {
-            var out1 = (await SubmitQueryJobInternalAsync(
+            return (await SubmitQueryJobInternalAsync(
                 GenerateSettingQueryJob(settingsTypes.Select(s => s.Name)),
                 timeout)).SettingState;
-            return out1;
         }
 
         public async Task<IReadOnlyDictionary<string, ICollection<SimulationSettingQueryData>>> QuerySettingStatesAsync(
             int timeout,
             params Type[] settingsTypes)
         {
-            var out1 = (await SubmitQueryJobInternalAsync(
+            return (await SubmitQueryJobInternalAsync(
                 GenerateSettingQueryJob(settingsTypes.Select(s => s.Name)),
                 timeout)).SettingState;
-            return out1;
         }
 
         public IReadOnlyDictionary<string, ICollection<SimulationSettingQueryData>> QuerySettingStates(
@@ -925,18 +919,14 @@ namespace Melmedex.Artemis.Simulation.Client
             IEnumerable<string> settingsTypes,
             int timeout = 0)
         {
-            var out1 =
-                (await SubmitQueryJobInternalAsync(GenerateSettingQueryJob(settingsTypes), timeout)).SettingState;
-            return out1;
+            return (await SubmitQueryJobInternalAsync(GenerateSettingQueryJob(settingsTypes), timeout)).SettingState;
         }
 
         public async Task<IReadOnlyDictionary<string, ICollection<SimulationSettingQueryData>>> QuerySettingStatesAsync(
             int timeout = 0,
             params string[] settingsTypes)
         {
-            var out1 =
-                (await SubmitQueryJobInternalAsync(GenerateSettingQueryJob(settingsTypes), timeout)).SettingState;
-            return out1;
+            return (await SubmitQueryJobInternalAsync(GenerateSettingQueryJob(settingsTypes), timeout)).SettingState;
         }
 
         #endregion

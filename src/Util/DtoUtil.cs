@@ -67,7 +67,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             // A simulation without geometry statistics gives a package without geometry.
             var geometryUri = simulation.QueryGeometryStatistics()?.GeometrySourceUri;
 
-            var package = new AimSimulationPackage()
+            return new AimSimulationPackage()
             {
                 SimulationId = simulation.SimulationId,
                 Objects = objects,
@@ -78,14 +78,12 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                     Path = new Uri(geometryUri).LocalPath
                 }
             };
-
-            return package;
         }
 
         public static async Task<AimSimulationPackage> QuerySimulationPackageAsync(this AimSimulation simulation)
         {
             // The queries run one after another, awaited in the order of the initializer.
-            var package = new AimSimulationPackage()
+            return new AimSimulationPackage()
             {
                 SimulationId = simulation.SimulationId,
                 Objects = (await simulation.QueryObjectStatesAsync()).Values.Select(data => data.ObjectDto).ToList(),
@@ -97,8 +95,6 @@ namespace Melmedex.Artemis.Simulation.Client.Util
                     Path = new Uri(geometryUri).LocalPath
                 } : null
             };
-
-            return package;
         }
 
         #endregion
@@ -278,7 +274,7 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             var job = new Job()
             {
                 SimulationOptions = (AimSimulationOptions) package.SimulationOptions,
-                GeometryImport = (AimGeometryDto) package.Geometry,
+                GeometryImport = package.Geometry,
                 ContextId = package.SimulationId
             };
 
@@ -302,9 +298,6 @@ namespace Melmedex.Artemis.Simulation.Client.Util
 
             using var stream = new MemoryStream();
             json.WriteObject(stream, dto);
-            // The seek is not needed for ToArray, which returns the whole buffer regardless of
-            // position.
-            stream.Seek(0, SeekOrigin.Begin);
 
             return Encoding.UTF8.GetString(stream.ToArray());
         }
@@ -328,7 +321,6 @@ namespace Melmedex.Artemis.Simulation.Client.Util
             var json = new DataContractJsonSerializer(dtoType);
 
             using var stream = new MemoryStream(Encoding.UTF8.GetBytes(data));
-            stream.Seek(0, SeekOrigin.Begin);
 
             return (ArtemisDto) json.ReadObject(stream)!;
         }
