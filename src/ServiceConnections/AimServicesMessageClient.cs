@@ -47,7 +47,7 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
         /// Concurrent because message records complete waiters on the worker thread while callers
         /// register and refresh waits on other threads.
         /// </summary>
-        private readonly IDictionary<Guid, StatusMessageEvent> _transactionAwaiters =
+        private readonly ConcurrentDictionary<Guid, StatusMessageEvent> _transactionAwaiters =
         new ConcurrentDictionary<Guid, StatusMessageEvent>();
 
         private readonly ConcurrentQueue<MessageRecord> _messageQueue = new ConcurrentQueue<MessageRecord>();
@@ -132,7 +132,7 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
             {
                 // The worker may complete the same transaction meanwhile; whoever removes the entry
                 // signals it.
-                if (!_transactionAwaiters.TryGetValue(opId, out var wait) || !_transactionAwaiters.Remove(opId)) continue;
+                if (!_transactionAwaiters.TryRemove(opId, out var wait)) continue;
                 //Wake the thread and force a message refresh if a job has stale waiters
                 wait.StatusMessage = null;
                 wait.Set();
@@ -156,7 +156,7 @@ namespace Melmedex.Artemis.Simulation.Client.ServiceConnections
             // Only terminal statuses release a waiter; progress messages leave it registered.
             if (!(message.Status == Melmedex.Artemis.Contracts.Data.Enums.MessageType.Completed ||
                   message.Status == Melmedex.Artemis.Contracts.Data.Enums.MessageType.Failed)) return;
-            if (_transactionAwaiters.TryGetValue(message.TransactionId, out var wait) && _transactionAwaiters.Remove(message.TransactionId))
+            if (_transactionAwaiters.TryRemove(message.TransactionId, out var wait))
             {
                 wait.StatusMessage = message;
                 wait.Set();
